@@ -59,6 +59,9 @@ public sealed class BindingProfile
     /// Where input events come from for this profile.
     public InputSource InputSource { get; set; }
 
+    /// Anti-recoil pull on the right stick; off by default.
+    public AntiRecoil AntiRecoil { get; set; } = new();
+
     /// <summary>
     /// A button missing from Map reads as InputCode.Unbound and never as null, so callers can
     /// compare against Unbound directly.
@@ -138,6 +141,7 @@ public sealed class BindingProfile
         FiringSmoothing = FiringSmoothing,
         FiringResponseCurve = FiringResponseCurve,
         InputSource = InputSource,
+        AntiRecoil = AntiRecoil.Clone(),
     };
 
     /// <summary>

@@ -1,6 +1,6 @@
 /*
  * Builds preset macros as factory methods, and each call returns a fresh Macro, so editing one
- * result never changes another. Strafe and Bunny hop set LoopWhileHeld, while Drop shot and Slide
+ * result never changes another. Strafe, Bunny hop and Stick pulse set LoopWhileHeld, while Drop shot and Slide
  * cancel run their steps once.
  */
 namespace QuateFen;
@@ -52,6 +52,18 @@ public static class MacroTemplates
         {
             new MacroStep { Button = PadButton.LStickClick, PressButton = true, PressMs = 50, DelayAfterMs = 30 },
             new MacroStep { Button = PadButton.B, PressButton = true, PressMs = 50, DelayAfterMs = 0 },
+        },
+    };
+
+    /// <summary>Stick pulse: nudges the right stick right and back left. Hold.</summary>
+    public static Macro StickPulse() => new()
+    {
+        Name = "Stick pulse",
+        LoopWhileHeld = true,
+        Steps =
+        {
+            new MacroStep { PressButton = false, StickRX =  0.15f, PressMs = 25, DelayAfterMs = 0 },
+            new MacroStep { PressButton = false, StickRX = -0.15f, PressMs = 25, DelayAfterMs = 0 },
         },
     };
 }
