@@ -463,10 +463,17 @@ public sealed class GamepadEngine : IDisposable
                 }
 
                 // Triggers: left/right mouse held state from MouseHook.
-                _controller.SetTrigger(false, ps.IsController ? _physTick.Rt : (_mouse.LeftDown ? 1f : 0f));
+                float rightTrigger = ps.IsController ? _physTick.Rt : (_mouse.LeftDown ? 1f : 0f);
+                _controller.SetTrigger(false, rightTrigger);
                 // Controller profiles pass the analog trigger values through. Otherwise each
                 // trigger is either fully on or fully off, depending on a mouse button.
                 _controller.SetTrigger(true, ps.IsController ? _physTick.Lt : (_mouse.RightDown ? 1f : 0f));
+
+                // Anti-recoil (paid tiers): pulls the right stick down by Strength while its trigger
+                // is held, or while the right trigger fires when it has none.
+                var recoil = profile.AntiRecoil;
+                if (recoil.Enabled && TierFeatures.AntiRecoilAllowed(Tier) && (recoil.Trigger is { } t ? IsDown(t) : rightTrigger > 0f))
+                    rightY -= recoil.Strength;
 
                 // ②③ Source bindings + alternate keys — plain array walk, no dictionary, no allocs.
                 var primary = ps.Primary;
@@ -753,7 +760,7 @@ public sealed class GamepadEngine : IDisposable
     {
         InputKind.Keyboard => !_snapshot.IsMouseOnly && _keyboard.IsDown(code.Vk),
         InputKind.Mouse => code.Mouse switch { MouseBtn.Left => _mouse.LeftDown, MouseBtn.Right => _mouse.RightDown, MouseBtn.Middle => _mouse.MiddleDown, MouseBtn.X1 => _mouse.X1Down, MouseBtn.X2 => _mouse.X2Down, _ => false },
-        InputKind.Wheel => code.Wheel == Wheel.Up ? _wheelUpHoldRemaining > 0 : _wheelDownHoldRemaining > 0,
+        InputKind.Wheel => code.Wheel == WheelDir.Up ? _wheelUpHoldRemaining > 0 : _wheelDownHoldRemaining > 0,
         InputKind.Controller => _physTick.IsDown(code.Phys),
         _ => false,
     };
