@@ -2,7 +2,7 @@
  * Shows the active profile's aim-feel values and its binding, alt-binding and combo rows, and runs
  * a single capture mode in which the next key, mouse button or wheel step becomes a binding. Only
  * one capture target field is set at a time: a primary button, an alt slot, a combo trigger, a
- * macro trigger, the toggle hotkey or a tuning hotkey. A click sets that field and
+ * macro trigger, the anti-recoil trigger, the toggle hotkey or a tuning hotkey. A click sets that field and
  * _captureStartTicks, then rebuilds the rows so the pill shows the prompt. Hook callbacks queue
  * ExitCapture on the dispatcher, which writes the input, saves, hands the profile to the engine
  * and rebuilds the rows. Every edit follows that same order: change the profile, save the store,
@@ -13,7 +13,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using QuateFen.Core;
 
 namespace QuateFen;
 
@@ -350,6 +349,19 @@ public partial class MainWindow : Window
                 }
             }
             BuildMacrosUi();
+            return;
+        }
+
+        if (_capturingAntiRecoil)
+        {
+            _capturingAntiRecoil = false;
+            if (commit && captured is not null)
+            {
+                ActiveProfile().AntiRecoil.Trigger = captured;
+                _profileStore.Save(_profileState);
+                if (_engine is not null) _engine.Profile = ActiveProfile();
+            }
+            SyncAntiRecoilUi();
             return;
         }
 

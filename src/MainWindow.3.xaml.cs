@@ -70,54 +70,6 @@ public partial class MainWindow : Window
     /// </summary>
     private void ToggleKeyPill_RightClick(object s, MouseButtonEventArgs e) { e.Handled = true; ResetHotkey(HotkeyKind.Toggle, DefaultToggleKey); }
 
-    /// <summary>
-    /// Resolves a usable tier in a fixed order: active license, then expired or disabled license,
-    /// then valid trial, and only then the license dialog. Returns null if the dialog is already
-    /// open or is cancelled.
-    /// </summary>
-    private async Task<LicenseTier?> EnsureValidLicense()
-    {
-        var store = new LicenseStore();
-        var info = store.Load();
-        // An active license returns its stored tier without changing _currentTier or the UI.
-        if (info != null && info.Status == "active")
-            return info.Tier;
-        // An expired or disabled license drops to Basic instead of prompting, so core emulation
-        // keeps working.
-        if (info != null && info.Status is "expired" or "disabled")
-            return LicenseTier.Basic;
-
-        var session = new TrialStore().Load();
-        if (session != null && TrialStore.IsValid(session))
-            return LicenseTier.Trial;
-
-        // Another license action already holds the dialog, so no second dialog opens.
-        if (_licenseBusy) return null;
-        _licenseBusy = true;
-        bool accepted;
-        try
-        {
-            // ShowDialog blocks until it closes. The finally block clears the flag even if the
-            // dialog throws.
-            var dlg = new LicenseDialog(info) { Owner = this };
-            accepted = dlg.ShowDialog() == true;
-        }
-        finally
-        {
-            _licenseBusy = false;
-        }
-        if (!accepted) return null;
-        // The dialog writes the new license to the store, so it is reloaded here. If nothing was
-        // saved, the tier falls back to Basic.
-        var after = new LicenseStore().Load();
-        _currentTier = after?.Tier ?? LicenseTier.Basic;
-        if (_engine != null) _engine.Tier = _currentTier;
-        ApplyTierGating();
-        SetLicenseStatus();
-        UpdateAccountSection();
-        return _currentTier;
-    }
-
     private void LicenseStatus_Click(object sender, MouseButtonEventArgs e)
     {
         OpenLicenseDialog();
@@ -150,73 +102,6 @@ public partial class MainWindow : Window
         finally
         {
             _licenseBusy = false;
-        }
-    }
-
-    /// <summary>
-    /// Revalidates the stored key with the server. It needs both a key and an ActivationId,
-    /// otherwise it returns without doing anything.
-    /// </summary>
-    private async Task RefreshLicenseSilentlyAsync()
-    {
-        if (_disposed) return;
-        var store = new LicenseStore();
-        var info = store.Load();
-        if (info == null || string.IsNullOrWhiteSpace(info.Key) || string.IsNullOrWhiteSpace(info.ActivationId))
-            return;
-
-        // Records whether the key was shown before the await, so that state can be restored after
-        // the account page is rebuilt.
-        var hadKeyRevealed = _accountKeyRevealed && !string.IsNullOrWhiteSpace(info.Key);
-        var v = new LicenseValidator();
-        var r = await v.ValidateAsync(info.Key, info.ActivationId);
-        // The window may have closed while validation was in flight.
-        if (_disposed) return;
-
-        if (r.Success)
-        {
-            // Copies the key and OriginalPurchaseAt from the cached entry into the validated info
-            // before saving, so the saved entry keeps them.
-            r.Info.Key = info.Key;
-            r.Info.OriginalPurchaseAt = info.OriginalPurchaseAt;
-            store.Save(r.Info);
-        }
-        else if (r.Define && DevIdentity.Default.AllowsProPreview())
-        {
-        }
-        else if (r.Define || r.Revoked)
-        {
-            // A definite rejection or revocation deletes the stored license. The tier then falls
-            // back to Trial if a valid trial session exists, otherwise to Basic.
-            store.Clear();
-            var session = new TrialStore().Load();
-            _currentTier = session != null && TrialStore.IsValid(session) ? LicenseTier.Trial : LicenseTier.Basic;
-            if (_engine != null) _engine.Tier = _currentTier;
-            ApplyTierGating();
-        }
-        else
-        {
-            // Network/server trouble: keep the cached entry on disk for the next attempt.
-            string statusCode = r.DefiniteNegative ? $"Definitive: HTTP {(int)r.StatusCode}" : "Indefinite";
-            string summary = r.DefiniteNegative ? "Definite negative (keeping cached license)" : "Transient failure (keeping cached tier)";
-            // In this branch the tier and the cached entry stay unchanged. An example log line is
-            // "Silent refresh Definitive: HTTP 500 -> Definite negative (keeping cached license)".
-            AppLog.Info(
-                $"Silent refresh {statusCode} -> {summary}, keeping tier {_currentTier} (will retry on next launch)");
-        }
-
-        // The status bar is updated after every branch, including the ones that keep the tier.
-        SetLicenseStatus();
-
-        if (_disposed) return;
-        var preserveKey = hadKeyRevealed;
-        UpdateAccountSection();
-        // UpdateAccountSection rebuilds the key display, so the revealed state and the button
-        // caption are set again afterwards.
-        if (preserveKey && !_disposed)
-        {
-            _accountKeyRevealed = true;
-            AccountRevealKeyBtn.Content = "Hide";
         }
     }
 
@@ -390,7 +275,7 @@ public partial class MainWindow : Window
         try
         {
             LicenseTier before = _currentTier;
-            await RefreshLicenseSilentlyAsync();
+            await RecheckLicense();
             if (_disposed) return;
             AccountActionStatus.Foreground = (Brush)FindResource("StatusOkBrush");
             // If the tier is unchanged the message reads "Refreshed — still on X". A change reads

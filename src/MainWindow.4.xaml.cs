@@ -69,7 +69,7 @@ namespace QuateFen {
         }
 
         private async void OnLicenseRefreshTimerTick(object? sender, EventArgs e) {
-            await RefreshLicenseSilentlyAsync();
+            await RecheckLicense();
         }
     }
 }

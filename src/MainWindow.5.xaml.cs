@@ -13,28 +13,6 @@ using System.Windows.Threading;
 
 namespace QuateFen;
 
-/// <summary>
-/// One tuning hotkey: which numeric field it adjusts, whether it increases
-/// or decreases the value, and the step amount added or subtracted.
-/// </summary>
-public sealed class TuningHotkey
-{
-    public uint Vk { get; set; }
-    public TuningTarget Target { get; set; }
-    public TuningDirection Direction { get; set; }
-    /// <summary>Step size, in UI-native units.</summary>
-    public int StepUiUnits { get; set; } = 5;
-
-    /// <summary>
-    /// Returns a separate instance with the same four values, so setting properties on the copy
-    /// leaves this one unchanged.
-    /// </summary>
-    public TuningHotkey Clone() => new()
-    {
-        Vk = Vk, Target = Target, Direction = Direction, StepUiUnits = StepUiUnits,
-    };
-}
-
 public partial class MainWindow : Window
 {
     private enum HotkeyKind { Toggle }
@@ -163,21 +141,21 @@ public partial class MainWindow : Window
         }
 
         SetDriverStatus(true);
-        _engine.EnabledChanged += OnEngineEnabledChanged;
-        _engine.DriverLost += OnEngineDriverLost;
-        _engine.TuningChanged += OnEngineTuningChanged;
+        _engine.EnabledChanged += OnStateChanged;
+        _engine.DriverLost += OnArchitectureError;
+        _engine.TuningChanged += OnSettingsPersisted;
         _engine.Log += msg => AppLog.Info(msg);
+        Application.Current.Exit += OnApplicationExit;
         _engine.Profile = ActiveProfile();
         _engine.TickRateHz = _settings.TickRateHz;
         _engine.Tier = _currentTier;
         ApplyHotkeysToEngine();
         _engine.Start();
 
-        // Losing focus cancels any key capture in progress for a binding slot or a step hotkey.
+        // Losing focus cancels any capture in progress.
         Deactivated += (_, _) =>
         {
-            if (_capturingSlot != null) CancelCapture();
-            if (_capturingStepHotkey != null) CancelCaptureStepHotkey();
+            if (IsCapturing()) ExitCapture(commit: false);
         };
 
         _engine.Keyboard.KeyPressed += OnHookKeyPressed;
@@ -189,11 +167,11 @@ public partial class MainWindow : Window
 
         // 33 ms gives about 30 live-view refreshes per second.
         _uiTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(33) };
-        _uiTimer.Tick += OnUiTimerTick;
+        _uiTimer.Tick += OnDiagnosticTimerTick;
         _uiTimer.Start();
 
         _licenseTimer = new DispatcherTimer { Interval = Tuning.License.PeriodicCheck };
-        _licenseTimer.Tick += OnLicenseTimerTick;
+        _licenseTimer.Tick += OnLicenseRefreshTimerTick;
         _licenseTimer.Start();
 
         UpdateInstalledText.Text = "QuateFen " + UpdateChecker.CurrentVersion.ToString(3);

@@ -73,13 +73,14 @@ namespace QuateFen
         /// while any of them is set.
         /// </summary>
         private PadButton? _capturingButton;
-        private (PadButton button, int altIndex)? _capturingAlt;
+        private (PadButton button, int index)? _capturingAlt;
         private int? _capturingComboIndex;
         private int? _capturingMacroIndex;
+        private bool _capturingAntiRecoil;
         private HotkeyKind? _capturingHotkey;
         private int? _capturingTuningIndex;
 
-        private bool IsCapturing() => _capturingButton.HasValue || _capturingAlt.HasValue || _capturingComboIndex.HasValue || _capturingMacroIndex.HasValue || _capturingHotkey.HasValue || _capturingTuningIndex.HasValue;
+        private bool IsCapturing() => _capturingButton.HasValue || _capturingAlt.HasValue || _capturingComboIndex.HasValue || _capturingMacroIndex.HasValue || _capturingAntiRecoil || _capturingHotkey.HasValue || _capturingTuningIndex.HasValue;
 
         private long _captureStartTicks;
 
@@ -143,89 +144,16 @@ namespace QuateFen
         {
             if (WindowState == WindowState.Maximized)
             {
-                MaxRestoreBtn.Content = "";
+                MaxRestoreBtn.Content = "❐";
                 MaxRestoreBtn.ToolTip = "Restore";
                 ((Grid)Content).Margin = new Thickness(7);
             }
             else
             {
-                MaxRestoreBtn.Content = "";
+                MaxRestoreBtn.Content = "☐";
                 MaxRestoreBtn.ToolTip = "Maximize";
                 ((Grid)Content).Margin = new Thickness(0);
             }
-        }
-
-        /// <summary>
-        /// Profiles and settings are loaded before any UI is built, because the builders read the
-        /// active profile. Both suppression flags stay set until every control holds its loaded
-        /// value; otherwise the ValueChanged handlers would write rounded slider values back and
-        /// queue saves.
-        /// </summary>
-        private async void OnLoaded(object sender, RoutedEventArgs e)
-        {
-            _suppressSliderEvents = true;
-            _profileState = _profileStore.Load();
-            _settings = _settingsStore.Load();
-
-            BuildControllerUi();
-            PopulatePillButtons();
-            ApplySettingsToControls();
-            RebuildProfileComboItems();
-            // Awaited before SyncControlsFromClick, so the licence sync finishes before the
-            // controls are synced.
-            await SyncLicenseAsync();
-            SyncControlsFromClick();
-            _suppressSettingsEvents = false;
-            _suppressSliderEvents = false;
-
-            // A non-null result is an error message. The error is reported as fatal and shown to
-            // the user, and the window closes before any engine exists, so OnClosed sees a null
-            // engine.
-            var fixError = DriverFix.Check();
-            if (fixError is not null)
-            {
-                SentryCrash.SendFatal($"driver fix: {fixError}");
-                MessageBox.Show(fixError, AppBrand.Name, MessageBoxButton.OK, MessageBoxImage.Warning);
-                Close();
-                return;
-            }
-            SetDriverStatus(ViGEmProbe.IsAvailable());
-
-            // The engine gets the same profile state and settings objects the sliders edit, and
-            // its event handlers are attached before Start, so captures raised after Start reach
-            // this window.
-            _engine = new GamepadEngine(_profileState, _settings);
-            ApplyInputSourceToEngine();
-            _engine.CaptureCompleted += OnCaptureCompleted;
-            _engine.ContinuousCaptureUpdated += OnContinuousCaptureUpdated;
-            _engine.TuningHotkeyTriggered += OnTuningHotkeyTriggered;
-            UpdateUpdateStatus();
-            // If Start fails the banner shows offline; otherwise it shows the engine's own enabled
-            // state.
-            if (_engine.Start())
-                UpdateStatusUi(_engine.Enabled);
-            else
-                UpdateStatusUi(false);
-
-            SettingsDialog.AutoCheckIfDue(this, _settings, SaveSettings);
-
-            // A 16 ms interval at Render priority refreshes the preview at roughly 60 frames per
-            // second.
-            _uiTimer = new DispatcherTimer(DispatcherPriority.Render)
-            {
-                Interval = TimeSpan.FromMilliseconds(16),
-            };
-            _uiTimer.Tick += (_, _) => UiTick();
-            _uiTimer.Start();
-
-            // Re-syncs licence status every six hours at Background priority while the window is
-            // open.
-            _licenseTimer = new DispatcherTimer(DispatcherPriority.Background)
-            {
-                Interval = TimeSpan.FromHours(6),
-            };
-            _licenseTimer.Tick += async (_, _) => await SyncLicenseAsync();
-            _licenseTimer.Start();
         }
 
         /// <summary>
@@ -411,7 +339,7 @@ namespace QuateFen
                     MouseBtn.X2 => _engine.Mouse.X2Down,
                     _ => false,
                 },
-                InputKind.Wheel => code.Wheel == InputWheel.Up
+                InputKind.Wheel => code.Wheel == WheelDir.Up
                     ? _engine.IsWheelUpActive
                     : _engine.IsWheelDownActive,
                 _ => false,
