@@ -277,6 +277,7 @@ public partial class MainWindow : Window
             LicenseTier before = _currentTier;
             await RecheckLicense();
             if (_disposed) return;
+            AccountActionStatus.Visibility = Visibility.Visible;
             AccountActionStatus.Foreground = (Brush)FindResource("StatusOkBrush");
             // If the tier is unchanged the message reads "Refreshed — still on X". A change reads
             // "Updated to X".

@@ -272,8 +272,8 @@ namespace QuateFen
                 Canvas.SetTop(LSDot, StickCenterPx - ldy * StickRangePx);
                 // The triggers are shown as fully on or fully off from the mouse buttons, with no
                 // partial fill.
-                LTFill.Height = _engine.Mouse.LeftDown ? TriggerFillSize : 0;
-                RTFill.Height = _engine.Mouse.RightDown ? TriggerFillSize : 0;
+                LTFill.Height = _engine.Mouse.RightDown ? TriggerFillSize : 0;
+                RTFill.Height = _engine.Mouse.LeftDown ? TriggerFillSize : 0;
             }
             else
             {
