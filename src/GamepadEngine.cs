@@ -662,11 +662,12 @@ public sealed class GamepadEngine : IDisposable
                 {
                     // Driver fail-safe: three consecutive Submit failures → drop back to idle.
                     _enabled = false;
-                    // The fail-safe writes these fields directly instead of calling SetEnabled, so
-                    // it raises EnabledChanged(false) and DriverLost but logs no Toggle line. The
-                    // loop then exits.
+                    // The fail-safe writes these fields and removes the cloak directly instead of
+                    // calling SetEnabled, so it raises EnabledChanged(false) and DriverLost but logs
+                    // no Toggle line. The loop then exits.
                     _mouse.Suppress = false;
                     _keyboard.Suppress = false;
+                    _hidHide.Uncloak();
                     EnabledChanged?.Invoke(false);
                     DriverLost?.Invoke(ex);
                     _running = false;

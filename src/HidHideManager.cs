@@ -33,8 +33,7 @@ public sealed class HidHideManager : System.IDisposable
     /// </summary>
     private bool _svcTried;
     /// <summary>
-    /// Every id that CloakByInterfacePath added in this session. The same id can appear more than
-    /// once.
+    /// Every id that CloakByInterfacePath added to the block list in this session.
     /// </summary>
     private readonly List<string> _ourBlocked = new();
 
@@ -92,9 +91,13 @@ public sealed class HidHideManager : System.IDisposable
             // The executable is allowlisted before the device is blocked, so this process can keep
             // opening the hidden device.
             AllowlistThisApp();
+            // An id that is already blocked (by the user, or by an earlier cloak) is not
+            // recorded, so Uncloak leaves it in place.
             if (!svc.BlockedInstanceIds.Contains(instanceId))
+            {
                 svc.AddBlockedInstanceId(instanceId);
-            _ourBlocked.Add(instanceId);
+                _ourBlocked.Add(instanceId);
+            }
             // Hiding is switched on after the id is added, so the block list takes effect.
             svc.IsActive = true;
             return true;

@@ -241,9 +241,11 @@ public partial class MainWindow : Window
 
     private void RemoveAltBinding(PadButton btn, int index)
     {
+        // Only the capture target is cleared: a cancel through ExitCapture would already drop an
+        // unbound slot, and the removal below would then take the next alt.
         if (_capturingAlt is { } ca && ca.button == btn && ca.index == index)
         {
-            ExitCapture(commit: false);
+            _capturingAlt = null;
         }
         var profile = ActiveProfile();
         profile.RemoveAlt(btn, index);
