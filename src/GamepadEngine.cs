@@ -289,13 +289,13 @@ public sealed class GamepadEngine : IDisposable
     /// changes. Enabling cloaks the chosen controller; disabling removes every cloak this process
     /// added.
     /// </summary>
-    public void SetEnabled(bool e)
+    public void SetEnabled(bool enabled)
     {
-        if (_enabled == e) return;
-        _enabled = e;
-        _mouse.Suppress = e;
-        _keyboard.Suppress = e;
-        if (e)
+        if (_enabled == enabled) return;
+        _enabled = enabled;
+        _mouse.Suppress = enabled;
+        _keyboard.Suppress = enabled;
+        if (enabled)
         {
             ApplyControllerCloak();
         }
@@ -303,8 +303,8 @@ public sealed class GamepadEngine : IDisposable
         {
             _hidHide.Uncloak();
         }
-        Log?.Invoke($"[{DateTime.Now:HH:mm:ss}] Toggle {(e ? "ON" : "OFF")}");
-        EnabledChanged?.Invoke(e);
+        Log?.Invoke($"[{DateTime.Now:HH:mm:ss}] Toggle {(enabled ? "ON" : "OFF")}");
+        EnabledChanged?.Invoke(enabled);
     }
 
     /// <summary>
@@ -445,7 +445,7 @@ public sealed class GamepadEngine : IDisposable
                 }
                 // Macro sticks accumulate into the same WASD composite (additive → loop+WASD sum).
                 // (Jitter scaling is applied per sample, right where the raw contribution is added.)
-                float macroStickX = 0f, macroStickY = 0f, macroSticksX = 0f, macroSticksY = 0f;
+                float macroLeftX = 0f, macroLeftY = 0f, macroRightX = 0f, macroRightY = 0f;
 
                 // PadButton state resolved per tick. Source first, then combos,
                 // then macro player overrides (Press / Release flags per step).
@@ -475,7 +475,7 @@ public sealed class GamepadEngine : IDisposable
                 if (recoil.Enabled && TierFeatures.AntiRecoilAllowed(Tier) && (recoil.Trigger is { } t ? IsDown(t) : rightTrigger > 0f))
                     rightY -= recoil.Strength;
 
-                // ②③ Source bindings + alternate keys — plain array walk, no dictionary, no allocs.
+                // Source bindings + alternate keys — plain array walk, no dictionary, no allocs.
                 var primary = ps.Primary;
                 var alts = ps.Alts;
                 // A button is down if its primary input or any of its alternates is down. A null
@@ -493,7 +493,7 @@ public sealed class GamepadEngine : IDisposable
                     if (combo.Trigger.Kind != InputKind.Disabled && IsDown(combo.Trigger))
                         foreach (var pb in combo.Outputs) _btnState[(int)pb] = true;
 
-                // ④ Macros (Free+). While a macro is playing, it overrides the normal combined
+                // Macros. While a macro is playing, it overrides the normal combined
                 // output. Loop-while-held macros also emit WASD+right-stick contributions
                 // additively so the player can walk + macro simultaneously.
                 // Per-stick channels stay separate so LoopX and StickX+LoopY can both run
@@ -543,9 +543,9 @@ public sealed class GamepadEngine : IDisposable
                         // scaled by the step's jitter. For example, PressMs 40, DelayAfterMs 60
                         // and a jitter of 1.1 give a 0.044 s press inside a 0.110 s step.
                         var step = m.Steps[m.StepIndex];
-                        float jy = m.CurStepJitter; // per-step multiplier (locked at step start)
-                        double scaledPress = step.PressMs * 0.001 * jy;
-                        double scaledStepLen = scaledPress + step.DelayAfterMs * 0.001 * jy;
+                        float stepJitter = m.CurStepJitter; // per-step multiplier (locked at step start)
+                        double scaledPress = step.PressMs * 0.001 * stepJitter;
+                        double scaledStepLen = scaledPress + step.DelayAfterMs * 0.001 * stepJitter;
 
                         // While in press window: emit button + stick contributions. Sticks
                         // are scaled per-sample with fresh jitter on top of the step-level
@@ -563,19 +563,19 @@ public sealed class GamepadEngine : IDisposable
                             {
                                 float lxJ = 1f + (float)((_jitterRng.NextDouble() * 2.0 - 1.0) * m.Jitter);
                                 float lyJ = 1f + (float)((_jitterRng.NextDouble() * 2.0 - 1.0) * m.Jitter);
-                                macroStickX += step.StickLX * lxJ;
-                                macroStickY += step.StickLY * lyJ;
+                                macroLeftX += step.StickLX * lxJ;
+                                macroLeftY += step.StickLY * lyJ;
                                 float rxJ = 1f + (float)((_jitterRng.NextDouble() * 2.0 - 1.0) * m.Jitter);
                                 float ryJ = 1f + (float)((_jitterRng.NextDouble() * 2.0 - 1.0) * m.Jitter);
-                                macroSticksX += step.StickRX * rxJ;
-                                macroSticksY += step.StickRY * ryJ;
+                                macroRightX += step.StickRX * rxJ;
+                                macroRightY += step.StickRY * ryJ;
                             }
                             else
                             {
-                                macroStickX += step.StickLX;
-                                macroStickY += step.StickLY;
-                                macroSticksX += step.StickRX;
-                                macroSticksY += step.StickRY;
+                                macroLeftX += step.StickLX;
+                                macroLeftY += step.StickLY;
+                                macroRightX += step.StickRX;
+                                macroRightY += step.StickRY;
                             }
                         }
 
@@ -602,17 +602,17 @@ public sealed class GamepadEngine : IDisposable
                 }
                 }
 
-                (float mxN, float myN) = AdzCircular(wasdX + macroStickX, wasdY + macroStickY, antiDeadzone);
+                (float leftX, float leftY) = AdzCircular(wasdX + macroLeftX, wasdY + macroLeftY, antiDeadzone);
                 // The player's stick and all macro left-stick contributions are summed before the
                 // anti-deadzone, which also clips the length to 1. For example, W plus a macro
                 // pushing 1 forward gives Y = 2, which is clipped to 1.
-                _controller.SetLeftStick(mxN, myN);
+                _controller.SetLeftStick(leftX, leftY);
                 // Right-stick macro contributions are added after the anti-deadzone and clamped
                 // per axis to -1..1, not by length.
-                rightX = Math.Clamp(rightX + macroSticksX, -1f, 1f);
-                rightY = Math.Clamp(rightY + macroSticksY, -1f, 1f);
+                rightX = Math.Clamp(rightX + macroRightX, -1f, 1f);
+                rightY = Math.Clamp(rightY + macroRightY, -1f, 1f);
                 _controller.SetRightStick(rightX, rightY);
-                // SetButton ignores redundant calls (no avalanche — see ControllerEmulator).
+                // SetButton only stages the state; nothing reaches the pad until Submit.
                 foreach (PadButton b in BindableButtons.All) _controller.SetButton(PadToVigem[(int)b], _btnState[(int)b]);
             }
             else

@@ -28,17 +28,17 @@ public partial class MainWindow : Window
         // Decay of 0.35 gives 35. The curve is shifted by 1 first, so a ResponseCurve of 1 shows
         // as 0.
         int sens = (int)Math.Round(p.Sensitivity / SensUiScale);
-        int decay = (int)Math.Round(p.Decay / 0.01f);
-        int adz = (int)Math.Round(p.AntiDeadzone / 0.01f);
-        int smoothing = (int)Math.Round(p.Smoothing / 0.01f);
+        int decay = (int)Math.Round(p.Decay / DecayUiScale);
+        int adz = (int)Math.Round(p.AntiDeadzone / AdzUiScale);
+        int smoothing = (int)Math.Round(p.Smoothing / SmoothingUiScale);
         int curve = (int)Math.Round((p.ResponseCurve - 1f) / CurveUiScale);
 
         // The firing values use the same scales as the normal values, so both panels show the same
         // units.
         int firingSens = (int)Math.Round(p.FiringSensitivity / SensUiScale);
-        int firingDecay = (int)Math.Round(p.FiringDecay / 0.01f);
-        int firingAdz = (int)Math.Round(p.FiringAntiDeadzone / 0.01f);
-        int firingSmoothing = (int)Math.Round(p.FiringSmoothing / 0.01f);
+        int firingDecay = (int)Math.Round(p.FiringDecay / DecayUiScale);
+        int firingAdz = (int)Math.Round(p.FiringAntiDeadzone / AdzUiScale);
+        int firingSmoothing = (int)Math.Round(p.FiringSmoothing / SmoothingUiScale);
         int firingCurve = (int)Math.Round((p.FiringResponseCurve - 1f) / CurveUiScale);
 
         _suppressSliderEvents = true;
@@ -177,7 +177,7 @@ public partial class MainWindow : Window
 
     private Button MakePill(string content, bool capturing)
     {
-        var pill = new Button
+        return new Button
         {
             Style = (Style)FindResource("BindingPill"),
             MinWidth = 70,
@@ -185,7 +185,6 @@ public partial class MainWindow : Window
             Tag = capturing ? "capturing" : null,
             ToolTip = "Click to rebind. Right-click to clear.",
         };
-        return pill;
     }
 
     // -------- Pill click handlers --------
@@ -391,17 +390,17 @@ public partial class MainWindow : Window
             return;
         }
 
-        if (_capturingTuningIndex is { } tIdx)
+        if (_capturingTuningIndex is { } tuningIdx)
         {
             _capturingTuningIndex = null;
             if (commit && captured is not null && captured.Kind == InputKind.Keyboard)
             {
                 var vk = captured.Vk;
-                if (tIdx < _settings.TuningHotkeys.Count)
+                if (tuningIdx < _settings.TuningHotkeys.Count)
                 {
                     // Tuning hotkeys are changed in place on the list entry, unlike the toggle
                     // key, which replaces _settings.
-                    _settings.TuningHotkeys[tIdx].Vk = vk;
+                    _settings.TuningHotkeys[tuningIdx].Vk = vk;
                     _settingsStore.Save(_settings);
                     ApplyHotkeysToEngine();
                 }
@@ -517,17 +516,16 @@ public partial class MainWindow : Window
         var outputsPanel = new WrapPanel { VerticalAlignment = VerticalAlignment.Center };
         foreach (var output in combo.Outputs)
         {
-            var captured = output;
             var pill = new Button
             {
                 Style = (Style)FindResource("BindingPill"),
-                Content = BindableButtons.Label(captured),
+                Content = BindableButtons.Label(output),
                 MinWidth = 50,
                 Margin = new Thickness(0, 0, 4, 2),
                 ToolTip = "Click to remove from this combo.",
             };
             // The output is removed by its value, not by its position in the outputs panel.
-            pill.Click += (_, _) => RemoveComboOutput(index, captured);
+            pill.Click += (_, _) => RemoveComboOutput(index, output);
             outputsPanel.Children.Add(pill);
         }
         var addBtn = new Button

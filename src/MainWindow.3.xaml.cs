@@ -171,11 +171,11 @@ public partial class MainWindow : Window
         if (_currentTier == LicenseTier.Trial && TrialStore.IsValid(session))
         {
             // Both 0 and 1 remaining days are shown as "1 day left".
-            int now = TrialStore.DaysRemaining(session);
+            int daysLeft = TrialStore.DaysRemaining(session);
             AccountPlanText.Text = "Trial";
             AccountPlanSeparator.Visibility = Visibility.Visible;
             AccountStatusText.Visibility = Visibility.Visible;
-            AccountStatusText.Text = (now <= 1 ? "1 day left" : $"{now} days left");
+            AccountStatusText.Text = (daysLeft <= 1 ? "1 day left" : $"{daysLeft} days left");
             AccountStatusText.Foreground = (Brush)FindResource("StatusWarnBrush");
             AccountSubText.Text = $"Trial mode runs core controller emulation for {(int)Tuning.Trial.Length.TotalDays} days. Macros and anti-recoil need a subscription or lifetime license — activate one before the trial ends to keep using QuateFen.";
         }

@@ -2,7 +2,7 @@
  * Event and timer handlers for the main window that move work raised on other threads onto the UI
  * thread with Dispatcher.Invoke, which blocks the caller until the UI work finishes. They refresh
  * status and aim-feel controls, request profile saves, release held input on exit and trigger
- * periodic diagnostics and license refreshes.
+ * the live-view refresh and periodic license refreshes.
  */
 using System;
 using System.Text.Json;
@@ -34,7 +34,7 @@ namespace QuateFen {
         /// </summary>
         private static readonly JsonSerializerOptions ProfileTransferOptions = new JsonSerializerOptions { WriteIndented = true };
 
-        private void OnStateChanged(bool isOn) {
+        private void OnEngineEnabledChanged(bool isOn) {
             Dispatcher.Invoke(() => {
                 UpdateStatusUi(isOn);
                 // Sounds play only when the setting is enabled: Asterisk when turning on, Hand
@@ -46,11 +46,11 @@ namespace QuateFen {
             });
         }
 
-        private void OnArchitectureError(Exception ex) {
+        private void OnEngineDriverLost(Exception ex) {
             Dispatcher.Invoke(() => ShowDriverMissing(ex));
         }
 
-        private void OnSettingsPersisted() {
+        private void OnEngineTuningChanged() {
             Dispatcher.Invoke(() => {
                 // The UI is synced before the save is requested.
                 SyncAimFeelUi();
@@ -64,7 +64,7 @@ namespace QuateFen {
             _engine?.Mouse.ClearAllButtons();
         }
 
-        private void OnDiagnosticTimerTick(object? sender, EventArgs e) {
+        private void OnUiTimerTick(object? sender, EventArgs e) {
             UiTick();
         }
 

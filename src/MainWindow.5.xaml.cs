@@ -141,9 +141,9 @@ public partial class MainWindow : Window
         }
 
         SetDriverStatus(true);
-        _engine.EnabledChanged += OnStateChanged;
-        _engine.DriverLost += OnArchitectureError;
-        _engine.TuningChanged += OnSettingsPersisted;
+        _engine.EnabledChanged += OnEngineEnabledChanged;
+        _engine.DriverLost += OnEngineDriverLost;
+        _engine.TuningChanged += OnEngineTuningChanged;
         _engine.Log += msg => AppLog.Info(msg);
         Application.Current.Exit += OnApplicationExit;
         _engine.Profile = ActiveProfile();
@@ -167,7 +167,7 @@ public partial class MainWindow : Window
 
         // 33 ms gives about 30 live-view refreshes per second.
         _uiTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(33) };
-        _uiTimer.Tick += OnDiagnosticTimerTick;
+        _uiTimer.Tick += OnUiTimerTick;
         _uiTimer.Start();
 
         _licenseTimer = new DispatcherTimer { Interval = Tuning.License.PeriodicCheck };
